@@ -26,7 +26,7 @@ namespace melteDor
             {
                 try
                 {
-                    string connectionString = @"Server=dbhost.example\SQLEXPRESS;Database=MCCS;Integrated Security=SSPI";
+                    string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["MCCS"].ConnectionString;
                     string query = @"select MonitorName, CTRIP, CTRPort from LC_Monitor where MonitorType = 2; ";
 
                     SqlConnection con = new SqlConnection(connectionString);
