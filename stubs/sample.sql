@@ -1,0 +1,4 @@
+-- Sample rows for the MCCS stand-in: two lighting controllers (type 2) and one other device.
+INSERT INTO LC_Monitor (MonitorName, MonitorType, CTRIP, CTRPort) VALUES ('Hall light', 2, '127.0.0.2', 4001);
+INSERT INTO LC_Monitor (MonitorName, MonitorType, CTRIP, CTRPort) VALUES ('Stage light', 2, '127.0.0.3', 4001);
+INSERT INTO LC_Monitor (MonitorName, MonitorType, CTRIP, CTRPort) VALUES ('Door camera', 1, '127.0.0.4', 4001);
