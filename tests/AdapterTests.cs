@@ -18,17 +18,16 @@ namespace melteDor.Tests
     // Adapter made as Program makes it: its listening socket stays bound after stop(), so it is shared.
     public class Hosts : IDisposable
     {
-        public static readonly string root = findRoot(AppContext.BaseDirectory);
-        public Socket server = bind("127.0.0.1", 8206);
-        public Socket hall = bind("127.0.0.2", 4001);
-        public Socket stage = bind("127.0.0.3", 4001);
+        public Socket server = Base.createSocket(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 8206));
+        public Socket hall = Base.createSocket(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 4001));
+        public Socket stage = Base.createSocket(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 4001));
         Process database;
         Adapter adapter;
 
         public Hosts()
         {
             ProcessStartInfo start = new ProcessStartInfo("python3", "stubs/mssql.py src/MCCS.sql stubs/sample.sql");
-            start.WorkingDirectory = root;
+            start.WorkingDirectory = findRoot(AppContext.BaseDirectory);
             start.RedirectStandardOutput = true;
             database = Process.Start(start);
             database.StandardOutput.ReadLine();
@@ -50,13 +49,6 @@ namespace melteDor.Tests
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             }
             return dir;
-        }
-
-        static Socket bind(string ip, int port)
-        {
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket.Bind(new IPEndPoint(IPAddress.Parse(ip), port));
-            return socket;
         }
     }
 
@@ -149,12 +141,9 @@ namespace melteDor.Tests
 
         static byte[] commandTo(Socket device, params byte[][] frames)
         {
-            using (Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            foreach (byte[] f in frames)
             {
-                foreach (byte[] f in frames)
-                {
-                    sender.SendTo(f, new IPEndPoint(IPAddress.Loopback, 8205));
-                }
+                Base.sendMsg("127.0.0.1", 8205, f, f.Length);
             }
             byte[] buf = new byte[256];
             device.ReceiveTimeout = 3000;
