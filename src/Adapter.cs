@@ -84,7 +84,12 @@ namespace melteDor
                 return;
             }
             ip[0] -= 5;
-            string sip = Base.intToIp(long.Parse(System.Text.Encoding.Default.GetString(ip)));
+            long id;
+            if (!long.TryParse(System.Text.Encoding.Default.GetString(ip), out id))
+            {
+                return;
+            }
+            string sip = Base.intToIp(id);
             if (value == 0)
             {
                 Base.sendMsg(sip, 4001, closeCmd);
@@ -129,9 +134,14 @@ namespace melteDor
                     if (e.SocketErrorCode != SocketError.TimedOut && e.SocketErrorCode != SocketError.MessageSize)
                     {
                         Thread.Sleep(100);
+                        sock.Close();
                         sock = null;
                     }
                 }
+            }
+            if (sock != null)
+            {
+                sock.Close();
             }
             Interlocked.Decrement(ref this.threadCnt);
         }

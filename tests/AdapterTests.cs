@@ -15,7 +15,7 @@ namespace melteDor.Tests
 {
     // The database stand-in on the shipped schema and sample rows, the sockets on which the tests
     // play the devices (127.0.0.2, 127.0.0.3 port 4001) and the server (127.0.0.1 port 8206), and one
-    // Adapter made as Program makes it: its listening socket stays bound after stop(), so it is shared.
+    // Adapter made as Program makes it, shared by the tests.
     public class Hosts : IDisposable
     {
         public Socket server = Base.createSocket(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 8206));
@@ -135,8 +135,8 @@ namespace melteDor.Tests
         {
             Assert.Equal(openCmd, commandTo(hosts.hall, frame("7130706434", 1)));
             Assert.Equal(closeCmd, commandTo(hosts.stage, frame("7130706435", 0)));
-            // an id whose first digit is below 5 is ignored: the next frame's command comes first
-            Assert.Equal(closeCmd, commandTo(hosts.hall, frame("4130706434", 1), frame("7130706434", 0)));
+            // an id whose first digit is below 5, or that holds a non-digit, is ignored: the next frame's command comes first
+            Assert.Equal(closeCmd, commandTo(hosts.hall, frame("4130706434", 1), frame("5x30706434", 1), frame("7130706434", 0)));
         }
 
         static byte[] commandTo(Socket device, params byte[][] frames)
