@@ -64,21 +64,21 @@ namespace melteDor
         public static void sendMsg(string ip, int port, byte[] msg, int len)
         {
             IPEndPoint remote = new IPEndPoint(IPAddress.Parse(ip), port);
-            Socket socket = createSocket();
+            using Socket socket = createSocket();
             socket.SendTo(msg, len, SocketFlags.None, remote);
         }
 
         public static void sendMsg(string ip, int port, DeviceCmd cmd)
         {
             IPEndPoint remote = new IPEndPoint(IPAddress.Parse(ip), port);
-            Socket socket = createSocket();
+            using Socket socket = createSocket();
             socket.SendTo(cmd.m_cmd, cmd.m_len, SocketFlags.None, remote);
         }
 
         public static int sendMsgAndGetReturn(DeviceInfo device, DeviceCmd cmd, ref byte[] data)
         {
             EndPoint remote = new IPEndPoint(IPAddress.Parse(device.ip), device.port);
-            Socket socket = createSocket();
+            using Socket socket = createSocket();
             int recv_len = 0;
             socket.SendTo(cmd.m_cmd, cmd.m_len, SocketFlags.None, remote);
             socket.ReceiveTimeout = 100;
@@ -133,6 +133,10 @@ namespace melteDor
             }
             catch
             {
+            }
+            if (sendSock != null)
+            {
+                sendSock.Close();
             }
         }
     }

@@ -99,6 +99,7 @@ namespace melteDor.Tests
             List<byte[]> keepAlives = new List<byte[]>();
             byte[] buf = new byte[256];
             EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+            int sockets = openSockets();
             for (DateTime end = DateTime.Now.AddSeconds(3); DateTime.Now < end; )
             {
                 if (hosts.hall.Poll(10000, SelectMode.SelectRead))
@@ -118,6 +119,8 @@ namespace melteDor.Tests
             }
 
             Assert.NotEmpty(keepAlives);
+            // every poll and keep-alive closes its socket
+            Assert.InRange(openSockets(), 0, sockets + 2);
             foreach (byte[] msg in keepAlives)
             {
                 Assert.Equal(90, msg.Length);
@@ -155,6 +158,17 @@ namespace melteDor.Tests
                     return buf.Take(len).ToArray();
                 }
             }
+        }
+
+        // established TCP connections to the database stand-in, 127.0.0.1:1433
+        static int openConnections()
+        {
+            return File.ReadLines("/proc/net/tcp").Count(line => line.Contains(" 0100007F:0599 01 "));
+        }
+
+        static int openSockets()
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(fd => (new FileInfo(fd).LinkTarget ?? "").StartsWith("socket:"));
         }
 
         static byte[] frame(string id, byte value)
