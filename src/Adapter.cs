@@ -29,15 +29,19 @@ namespace melteDor
                     string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["MCCS"].ConnectionString;
                     string query = @"select MonitorName, CTRIP, CTRPort from LC_Monitor where MonitorType = 2; ";
 
-                    SqlConnection con = new SqlConnection(connectionString);
+                    using SqlConnection con = new SqlConnection(connectionString);
                     SqlCommand cmd = new SqlCommand(query, con);
                     con.Open();
-                    SqlDataReader dr = cmd.ExecuteReader();
+                    using SqlDataReader dr = cmd.ExecuteReader();
                     while (dr.Read())
                     {
                         string ip = dr["CTRIP"].ToString();
                         string name = dr["MonitorName"].ToString();
-                        int tt_port = int.Parse(dr["CTRPort"].ToString());
+                        int tt_port;
+                        if (!int.TryParse(dr["CTRPort"].ToString(), out tt_port))
+                        {
+                            continue;
+                        }
                         DeviceInfo device = new DeviceInfo(ip, name, tt_port);
                         devices.Add(device);
                     }
@@ -49,6 +53,7 @@ namespace melteDor
                 }
                 catch
                 {
+                    devices.Clear();
                     Thread.Sleep(1000);
                     continue;
                 }

@@ -3,5 +3,5 @@ CREATE TABLE LC_Monitor (
     MonitorName NVARCHAR(64) NOT NULL,
     MonitorType INT NOT NULL,
     CTRIP VARCHAR(15) NOT NULL,
-    CTRPort INT NOT NULL
+    CTRPort VARCHAR(5) NOT NULL
 );

@@ -85,7 +85,12 @@ namespace melteDor.Tests
         [Fact]
         public void loadsOnlyTypeTwoDevices()
         {
+            int connections = openConnections();
             ArrayList devices = Adapter.getDeviceList();
+            Adapter.getDeviceList();
+
+            // each load hands its connection back to the pool, so the next one reuses it
+            Assert.Equal(connections, openConnections());
 
             Assert.Equal(new[] { "127.0.0.2:4001 7130706434 Hall light", "127.0.0.3:4001 7130706435 Stage light" },
                 devices.Cast<DeviceInfo>().Select(d => d.ip + ":" + d.port + " " + Encoding.ASCII.GetString(d.id) + " " + Encoding.UTF8.GetString(d.name)));
