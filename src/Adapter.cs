@@ -37,12 +37,12 @@ namespace melteDor
                     {
                         string ip = dr["CTRIP"].ToString();
                         string name = dr["MonitorName"].ToString();
-                        int tt_port;
-                        if (!int.TryParse(dr["CTRPort"].ToString(), out tt_port))
+                        int port;
+                        if (!int.TryParse(dr["CTRPort"].ToString(), out port))
                         {
                             continue;
                         }
-                        DeviceInfo device = new DeviceInfo(ip, name, tt_port);
+                        DeviceInfo device = new DeviceInfo(ip, name, port);
                         devices.Add(device);
                     }
                     if (devices.Count > 0)
@@ -63,7 +63,7 @@ namespace melteDor
 
         void procServerMsg(byte[] data, int len)
         {
-            byte[] ip = new byte[11];
+            byte[] id = new byte[11];
             if (data[0] != data[3] || data[0] != 0x68)
             {
                 return;
@@ -77,33 +77,33 @@ namespace melteDor
             {
                 return;
             }
-            ip[10] = 0;
+            id[10] = 0;
             byte value = data[15];
 
             for (int i = 0; i < 10; i++)
             {
-                ip[i] = data[5 + i];
+                id[i] = data[5 + i];
             }
-            if (ip[0] > 0x39 || ip[0] < 0x35)
+            if (id[0] > 0x39 || id[0] < 0x35)
             {
                 return;
             }
-            ip[0] -= 5;
-            long id;
-            if (!long.TryParse(System.Text.Encoding.Default.GetString(ip), out id))
+            id[0] -= 5;
+            long num;
+            if (!long.TryParse(System.Text.Encoding.Default.GetString(id), out num))
             {
                 return;
             }
-            string sip = Base.intToIp(id);
+            string ip = Base.intToIp(num);
             if (value == 0)
             {
-                Base.sendMsg(sip, 4001, closeCmd);
-                Console.WriteLine("控制设备状态: device ip(" + sip + "), command(关机)");
+                Base.sendMsg(ip, 4001, closeCmd);
+                Console.WriteLine("控制设备状态: device ip(" + ip + "), command(关机)");
             }
             else if (value == 1)
             {
-                Base.sendMsg(sip, 4001, openCmd);
-                Console.WriteLine("控制设备状态: device ip(" + sip + "), command(开机)");
+                Base.sendMsg(ip, 4001, openCmd);
+                Console.WriteLine("控制设备状态: device ip(" + ip + "), command(开机)");
             }
         }
 
