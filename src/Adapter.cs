@@ -84,7 +84,7 @@ namespace melteDor
             {
                 id[i] = data[5 + i];
             }
-            if (id[0] > 0x39 || id[0] < 0x35)
+            if (id[0] > '9' || id[0] < '5')
             {
                 return;
             }
@@ -128,7 +128,7 @@ namespace melteDor
                         continue;
                     }
                     sock.ReceiveTimeout = 1000;
-                    len = sock.ReceiveFrom(data, 0, 0x1000, SocketFlags.None, ref anyEp);
+                    len = sock.ReceiveFrom(data, 0, data.Length, SocketFlags.None, ref anyEp);
                     if (len > 0)
                     {
                         procServerMsg(data, len);
@@ -167,7 +167,7 @@ namespace melteDor
             {
                 return;
             }
-            if (status[1] != 0x14 || status[2] != 05 || status[3] != 0x0a)
+            if (status[1] != 0x14 || status[2] != 0x05 || status[3] != 0x0a)
             {
                 return;
             }
@@ -190,7 +190,7 @@ namespace melteDor
             {
                 if (this.devices.Count < 10)
                 {
-                    Thread.Sleep((int)((10 - this.devices.Count) * 100));
+                    Thread.Sleep((10 - this.devices.Count) * 100);
                 }
                 foreach (DeviceInfo device in this.devices)
                 {

@@ -24,16 +24,16 @@ namespace melteDor
         {
             char[] splitter = { '.' };
             string[] fields = ip.Split(splitter);
-            return ((((long.Parse(fields[0]) << 0x18) | (long.Parse(fields[1]) << 0x10)) | (long.Parse(fields[2]) << 8)) | long.Parse(fields[3]));
+            return (long.Parse(fields[0]) << 24) | (long.Parse(fields[1]) << 16) | (long.Parse(fields[2]) << 8) | long.Parse(fields[3]);
         }
 
         public static string intToIp(long ip)
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append((long)((ip >> 0x18) & 0xffL)).Append(".");
-            sb.Append((long)((ip >> 0x10) & 0xffL)).Append(".");
-            sb.Append((long)((ip >> 8) & 0xffL)).Append(".");
-            sb.Append((long)(ip & 0xffL));
+            sb.Append((ip >> 24) & 0xff).Append(".");
+            sb.Append((ip >> 16) & 0xff).Append(".");
+            sb.Append((ip >> 8) & 0xff).Append(".");
+            sb.Append(ip & 0xff);
             return sb.ToString();
         }
 
@@ -106,14 +106,14 @@ namespace melteDor
             {
                 msg[i + 5] = device.id[i];
             }
-            for (int i = 0; i < device.name.Length && i < 0x20; i++)
+            for (int i = 0; i < device.name.Length && i < 32; i++)
             {
                 msg[i + 15] = device.name[i];
             }
-            msg[0x2f] = status;
+            msg[47] = status;
             for (int i = 0; i < 40; i++)
             {
-                msg[i + 0x30] = 0;
+                msg[i + 48] = 0;
             }
 
             sum = 0;
@@ -121,8 +121,8 @@ namespace melteDor
             {
                 sum += msg[i];
             }
-            msg[0x59] = 3;
-            msg[0x58] = sum;
+            msg[89] = 3;
+            msg[88] = sum;
             try
             {
                 if (sendSock == null)

@@ -9,7 +9,7 @@ namespace melteDor
             ip = t_ip;
             name = System.Text.Encoding.Default.GetBytes(t_name);
             port = t_port;
-            long num = Base.ipToInt(ip) + 0x12a05f200;
+            long num = Base.ipToInt(ip) + 5000000000;
             id = System.Text.Encoding.Default.GetBytes(num.ToString());
             Base.log("init: device ip(" + ip + "),device id(" + num.ToString() + "),device name(" + t_name + ")");
         }
