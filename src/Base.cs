@@ -22,8 +22,7 @@ namespace melteDor
 
         public static long ipToInt(string ip)
         {
-            char[] splitter = { '.' };
-            string[] fields = ip.Split(splitter);
+            string[] fields = ip.Split('.');
             return (long.Parse(fields[0]) << 24) | (long.Parse(fields[1]) << 16) | (long.Parse(fields[2]) << 8) | long.Parse(fields[3]);
         }
 
@@ -116,7 +115,6 @@ namespace melteDor
                 msg[i + 48] = 0;
             }
 
-            sum = 0;
             for (int i = 4; i < 88; i++)
             {
                 sum += msg[i];
@@ -125,10 +123,7 @@ namespace melteDor
             msg[88] = sum;
             try
             {
-                if (sendSock == null)
-                {
-                    sendSock = createSocket();
-                }
+                sendSock = createSocket();
                 sendSock.SendTo(msg, 90, SocketFlags.None, new IPEndPoint(IPAddress.Parse(serverIp), 8206));
             }
             catch
