@@ -95,7 +95,6 @@ namespace melteDor
         {
             byte[] msg = new byte[0x100];
             byte sum = 0;
-            Socket sendSock = null;
             msg[0] = 0x68;
             msg[1] = 0x55;
             msg[2] = 0;
@@ -123,15 +122,11 @@ namespace melteDor
             msg[88] = sum;
             try
             {
-                sendSock = createSocket();
+                using Socket sendSock = createSocket();
                 sendSock.SendTo(msg, 90, SocketFlags.None, new IPEndPoint(IPAddress.Parse(serverIp), 8206));
             }
             catch
             {
-            }
-            if (sendSock != null)
-            {
-                sendSock.Close();
             }
         }
     }
